@@ -276,7 +276,7 @@ namespace UniversalLogAssembly
     public class ULogFilterStringMatch : ULogFilterString
     {
         #region Private Variables
-        String _textBoxText;
+        String _textBoxText = "";
         bool _caseSensitive;
         Regex _evalRegex = new Regex("(.*)");
         #endregion

@@ -221,10 +221,12 @@ namespace UniversalLogAssembly
             MenuItem mnuItm = updateSource as MenuItem;
             if (mnuItm != null)
             {
-                // Menu items are bound to dictionary entries, so the DataContext is expected to be
-                // this pair type; any other DataContext makes the cast throw.
-                KeyValuePair<string, IUniversalLogViewMenuItem> pair = (KeyValuePair<string, IUniversalLogViewMenuItem>)mnuItm.DataContext;
-                if (pair.Value.IsCheckable)
+                // Menu items are bound to dictionary entries: the top-level ones to entries of
+                // MenuItems, the others to entries of a filter's Children.
+                IUniversalLogViewMenuItem item = (mnuItm.DataContext is KeyValuePair<string, ULogFilter>) ?
+                    ((KeyValuePair<string, ULogFilter>)mnuItm.DataContext).Value :
+                    ((KeyValuePair<string, IUniversalLogViewMenuItem>)mnuItm.DataContext).Value;
+                if (item.IsCheckable)
                 {
                     mnuItm.IsChecked = !mnuItm.IsChecked;
                     e.Handled = true;

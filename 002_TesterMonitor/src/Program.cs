@@ -111,7 +111,7 @@ namespace TesterMonitor
         private static Getopt GetOptions(string[] args)
         {
             LongOption[] opts = new LongOption[] {
-                new LongOption(OPTION_HELP, LongOption.ArgType.Required, 'h',
+                new LongOption(OPTION_HELP, LongOption.ArgType.None, 'h',
                     "Show help/usage"),
                  new LongOption(OPTION_LOG, LongOption.ArgType.Optional, 'l',
                     "Usage of log files."),
@@ -119,7 +119,7 @@ namespace TesterMonitor
                     "Use new unilog."),
                 new LongOption(OPTION_NOPOPUP, LongOption.ArgType.None, 'n',
                     "Disable popups."),
-                new LongOption(OPTION_VERBOSE, LongOption.ArgType.Required, 'z',
+                new LongOption(OPTION_VERBOSE, LongOption.ArgType.None, 'z',
                     "Output Verbose to the console."),
                 new LongOption(OPTION_UNILOG, LongOption.ArgType.Optional, 'u',
                     "Use the universal log."),
