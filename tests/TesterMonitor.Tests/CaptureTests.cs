@@ -15,12 +15,13 @@ namespace TesterMonitor.Tests
             {
                 Assert.Equal(0, run.ExitCode);
                 Assert.Contains("=== TesterMonitor v", run.Output);
+                string usage = run.Output.Substring(run.Output.IndexOf("Options:"));
                 foreach (string option in new[] { "help", "log", "new_unilog", "nopopups", "verbose", "unilog", "debug", "log_timeout",
                     "log_poll", "max_retry", "console_log", "launch_script", "skip_filename", "log_lines" })
                 {
-                    Assert.Contains("--" + option + " ", run.Output.Replace("[=<value>]", " ").Replace(" <value>", " "));
+                    Assert.Matches("--" + option + @"[\s\[]", usage);
                 }
-                Assert.Contains("Last n log lines to display upon a crash.", run.Output);
+                Assert.Contains("Last n log lines to display upon a crash.", usage);
                 Assert.False(File.Exists(Path.Combine(run.Dir, "launched")));
             }
         }
