@@ -13,6 +13,7 @@ namespace TesterMonitor.Tests
     public sealed class MonitorRun : IDisposable
     {
         public static readonly string Stubs = FindStubs();
+        public static readonly string StandInGame = Path.Combine(Stubs, "everything1.bat");
         public readonly string Dir = Directory.CreateTempSubdirectory("testermonitor").FullName;
         public string Output;
         public int ExitCode;
@@ -25,7 +26,7 @@ namespace TesterMonitor.Tests
         /// </summary>
         public MonitorRun Start(string script, int samples, params string[] args)
         {
-            string launchScript = Path.Combine(Stubs, "everything1.bat");
+            string launchScript = StandInGame;
             if (script != null)
             {
                 launchScript = Path.Combine(Dir, "launch.bat");

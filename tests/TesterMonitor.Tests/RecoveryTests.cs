@@ -16,7 +16,7 @@ namespace TesterMonitor.Tests
                 "case $(wc -l < starts.txt) in\n" +
                 "  1) printf 'TELEMETRY SAMPLE #1 was captured ok\\nTELEMETRY SAMPLE #2 was captured ok\\nloading level\\nUnhandled exception in render\\n' >> console.log ;;\n" +
                 "  2) printf 'TELEMETRY SAMPLE #3 was captured ok\\nUnhandled exception in physics\\n' >> console.log ;;\n" +
-                "  *) exec sh '" + MonitorRun.Stubs + "/everything1.bat' ;;\n" +
+                "  *) exec sh '" + MonitorRun.StandInGame + "' ;;\n" +
                 "esac\n";
             using (MonitorRun run = new MonitorRun().Start(script, 6, "--log_lines", "2"))
             {
@@ -36,7 +36,7 @@ namespace TesterMonitor.Tests
         {
             string script =
                 "if [ ! -f hung ]; then touch hung; echo 'TELEMETRY SAMPLE #1 was captured ok' >> console.log; sleep 2; exit; fi\n" +
-                "exec sh '" + MonitorRun.Stubs + "/everything1.bat'\n";
+                "exec sh '" + MonitorRun.StandInGame + "'\n";
             using (MonitorRun run = new MonitorRun().Start(script, 3, "--log_timeout", "1000"))
             {
                 Assert.Equal(1, run.ExitCode);
