@@ -164,8 +164,9 @@ namespace TesterMonitor
         private static void RestartGame(Process process)
         {          
             Log.Log__Message("Stopping process");
-            // Close releases the handle but does not end the running process. Start then reuses
-            // the StartInfo that LaunchGame filled in.
+            // Kill ends the shell and the game it started, Close releases the handle. Start then
+            // reuses the StartInfo that LaunchGame filled in.
+            process.Kill(true);
             process.Close();
 
             Log.Log__Message("Starting process");            
@@ -174,14 +175,14 @@ namespace TesterMonitor
 
         private static void LaunchGame(Process process, String launchScript)
         {
-            // When the script is missing, nothing is started and StartInfo stays empty. A later
-            // Process.Start then throws, and the top-level catch handles it.
+            // When the script is missing, nothing is started and StartInfo stays empty. The restart
+            // after the timeout then throws, and the top-level catch handles it.
             if (System.IO.File.Exists(launchScript))
             {                
                 process.StartInfo.FileName = Environment.ExpandEnvironmentVariables("cmd.exe");
                 // cmd /C runs the batch file and exits, so the process being watched is the shell,
                 // not the game itself.
-                process.StartInfo.Arguments = Environment.ExpandEnvironmentVariables("/C " + launchScript);
+                process.StartInfo.Arguments = Environment.ExpandEnvironmentVariables("/C \"" + launchScript + "\"");
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = true;
                 process.Start(); 
@@ -329,22 +330,21 @@ namespace TesterMonitor
                     // Sleep N ms and check the log file again
                     Log.Log__Message("Sleep {0}", logPoll/1000);
                     Thread.Sleep(logPoll);
+                    bool fatalExceptionDetected = false;
+
+                    // One poll interval is added to the silence before the new lines are read, and any
+                    // captured sample resets it to zero. The silence also grows while the log file is
+                    // missing, so a game that dies before creating it is timed out too.
+                    silentSampleTime += logPoll;
+
                     if (System.IO.File.Exists(consoleLogFilename))
                     {
-                        bool fatalExceptionDetected = false;
-
                         // Open the log file in shared mode so we can see the output as the file is written.
                         FileStream fs = new FileStream(consoleLogFilename, FileMode.Open,FileAccess.Read, FileShare.ReadWrite);
                         StreamReader reader = new StreamReader(fs);
 
                         // Seek to the last line we processed
                         reader.BaseStream.Seek(previousFilePosition, SeekOrigin.Begin);
-
-                        // One poll interval is added to the silence before the new lines are read,
-                        // and any captured sample resets it to zero. The silence only grows while
-                        // the log file exists, so a game that never creates the log is never timed
-                        // out.
-                        silentSampleTime += logPoll;
 
                         // Process the file - crash detection, parsing information //
                         String logLine = String.Empty;
@@ -418,80 +418,80 @@ namespace TesterMonitor
                         previousFilePosition = reader.BaseStream.Position;
                         reader.Close();
                         fs.Close();
+                    }
 
-                        //
-                        // The following tests the not crashed condition (where we expect something to happen)
-                        //
-                        if ((logTimeout - silentSampleTime) <= WARNING_TIMEOUT)
+                    //
+                    // The following tests the not crashed condition (where we expect something to happen)
+                    //
+                    if ((logTimeout - silentSampleTime) <= WARNING_TIMEOUT)
+                    {
+                        int warningTimeMs =  (logTimeout - silentSampleTime)/1000 ;
+                        if (warningTimeMs > 0)
                         {
-                            int warningTimeMs =  (logTimeout - silentSampleTime)/1000 ;
-                            if (warningTimeMs > 0)
-                            {
-                                Log.Log__Warning("Warning: Timeout in {0} seconds", warningTimeMs);
-                            }
+                            Log.Log__Warning("Warning: Timeout in {0} seconds", warningTimeMs);
                         }
+                    }
 
 
 
-                        //
-                        // The following test the crashed condition (where we expect something to happen)
-                        // 
-                        if (fatalExceptionDetected || silentSampleTime > logTimeout )
+                    //
+                    // The following test the crashed condition (where we expect something to happen)
+                    // 
+                    if (fatalExceptionDetected || silentSampleTime > logTimeout )
+                    {
+                        // Let's show the last few lines, it may help us figure out what happened.
+                        ShowCrash(logLines, runningLog, logTimeout);
+
+                        // As we are starting the game, we reset the file position      
+                        silentSampleTime = 0;
+                        // The log file is deleted before the restart, so reading must start
+                        // again from byte 0 of the new file, with an empty line history.
+                        previousFilePosition = 0;
+                        runningLog.Clear();
+                        crashed++;
+
+                        // Too many crashes? Exit the application               
+                        if (crashed < maxCrash)
                         {
-                            // Let's show the last few lines, it may help us figure out what happened.
-                            ShowCrash(logLines, runningLog, logTimeout);
+                            Log.Log__Message("\n\n\n==================================================");
+                            Log.Log__Message("#Crashes = {0}/{1}", crashed, maxCrash);
 
-                            // As we are starting the game, we reset the file position      
-                            silentSampleTime = 0;
-                            // The log file is deleted before the restart, so reading must start
-                            // again from byte 0 of the new file, with an empty line history.
-                            previousFilePosition = 0;
-                            runningLog.Clear();
-                            crashed++;
+                            // Kill sys tray rfs
+                            KillSysTrayRfs();
+                            // The old log is deleted before the restart so that reading from
+                            // position 0 sees only the new run's output.
+                            DeletePreviousLogFile(consoleLogFilename);
 
-                            // Too many crashes? Exit the application               
-                            if (crashed < maxCrash)
+                            // After a crash+delete console log, let's write the skiponce file to skip a telemetry node
+                            // so we have some possibility of skipping it. Use flipflop, so it has an equal chance of adding
+                            // or not adding.
+                            if (flipFlop)
                             {
-                                Log.Log__Message("\n\n\n==================================================");
-                                Log.Log__Message("#Crashes = {0}/{1}", crashed, maxCrash);
-
-                                // Kill sys tray rfs
-                                KillSysTrayRfs();
-                                // The old log is deleted before the restart so that reading from
-                                // position 0 sees only the new run's output.
-                                DeletePreviousLogFile(consoleLogFilename);
-
-                                // After a crash+delete console log, let's write the skiponce file to skip a telemetry node
-                                // so we have some possibility of skipping it. Use flipflop, so it has an equal chance of adding
-                                // or not adding.
-                                if (flipFlop)
-                                {
-                                    // This overwrites the per-sample resume file with the same
-                                    // count, so the restart resumes right after the last sample
-                                    // seen.
-                                    WriteResumeFile(skipFilename, samplesCaptured);
-                                }
-                                else
-                                {
-                                    WriteResumeFile(skipFilename, samplesCaptured + 1);
-                                }
-
-                                // Flip the skip to the other position.
-                                flipFlop = !flipFlop;
-                           
-                                // Restart game
-                                RestartGame(proc);
+                                // This overwrites the per-sample resume file with the same
+                                // count, so the restart resumes right after the last sample
+                                // seen.
+                                WriteResumeFile(skipFilename, samplesCaptured);
                             }
                             else
                             {
-                                Log.Log__Error("#Crashes = {0}/{1}", crashed, maxCrash);
-                                Log.Log__Error("TELEMETRY CAPTURE HAS GIVEN UP THE GAME IS CRASHING TOO MUCH.");
-
-                                // Set the flag so the game finishes
-                                lastTelemetrySampleComplete = true;
+                                WriteResumeFile(skipFilename, samplesCaptured + 1);
                             }
-                        }                        
-                    }
+
+                            // Flip the skip to the other position.
+                            flipFlop = !flipFlop;
+                       
+                            // Restart game
+                            RestartGame(proc);
+                        }
+                        else
+                        {
+                            Log.Log__Error("#Crashes = {0}/{1}", crashed, maxCrash);
+                            Log.Log__Error("TELEMETRY CAPTURE HAS GIVEN UP THE GAME IS CRASHING TOO MUCH.");
+
+                            // Set the flag so the game finishes
+                            lastTelemetrySampleComplete = true;
+                        }
+                    }                        
 
                   
                     

@@ -31,17 +31,26 @@ namespace TesterMonitor.Tests
             }
         }
 
+        /// <summary>
+        /// The first game dies before it creates the console log; the second hangs after one sample,
+        /// with a child process that goes on writing hung.txt until the restart stops it.
+        /// </summary>
         [Fact]
         public void SilenceLongerThanTheTimeoutCountsAsACrash()
         {
             string script =
-                "if [ ! -f hung ]; then touch hung; echo 'TELEMETRY SAMPLE #1 was captured ok' >> console.log; sleep 2; exit; fi\n" +
-                "exec sh '" + MonitorRun.StandInGame + "'\n";
+                "echo start >> starts.txt\n" +
+                "case $(wc -l < starts.txt) in\n" +
+                "  1) exit ;;\n" +
+                "  2) echo 'TELEMETRY SAMPLE #1 was captured ok' >> console.log; (for i in $(seq 150); do sleep 0.1; echo $i >> hung.txt; done) & wait ;;\n" +
+                "  *) cp hung.txt seen.txt; exec sh '" + MonitorRun.StandInGame + "' ;;\n" +
+                "esac\n";
             using (MonitorRun run = new MonitorRun().Start(script, 3, "--log_timeout", "1000"))
             {
                 Assert.Equal(1, run.ExitCode);
                 Assert.Contains("Crash or Hang Detected", run.Output);
-                Assert.Contains("Summary : 3 samples captured, 1 crashes", run.Output);
+                Assert.Contains("Summary : 2 samples captured, 2 crashes", run.Output);
+                Assert.Equal(run.Read("seen.txt"), run.Read("hung.txt"));
             }
         }
 
