@@ -300,12 +300,12 @@ namespace UniversalLogAssembly
 
                 string evalRegexString = this._textBoxText;
 
-                // A single trailing backslash gets a second one, so "foo\" becomes "foo\\" and
-                // still compiles while the user is still typing. A trailing backslash that is
-                // already doubled is left as it is.
-                if (_textBoxText.Length > 1 &&
+                // A single trailing backslash gets a second one, so "foo\" or "\" becomes "foo\\"
+                // or "\\" and still compiles while the user is still typing. A trailing backslash
+                // that is already doubled is left as it is.
+                if (_textBoxText.Length > 0 &&
                     _textBoxText[_textBoxText.Length - 1] == '\\' &&
-                    _textBoxText[_textBoxText.Length - 2] != '\\')
+                    (_textBoxText.Length == 1 || _textBoxText[_textBoxText.Length - 2] != '\\'))
                 {
                     evalRegexString += "\\";
                 }

@@ -192,7 +192,7 @@ namespace UniversalLogAssembly
         }
 
         /// <summary>
-        /// Leaves the submenu open when the click landed directly on this item, and closes it when
+        /// Leaves the submenu open when the click landed on this item's header, and closes it when
         /// the click bubbled up from a child item.
         /// </summary>
         private void MainMenuItem_Click(object sender, RoutedEventArgs e)
@@ -200,7 +200,7 @@ namespace UniversalLogAssembly
             MenuItem mnuItm = sender as MenuItem;
             if (mnuItm != null)
             {
-                if (Mouse.DirectlyOver != mnuItm)
+                if ((Mouse.DirectlyOver as DependencyObject).FindAncestorOrSelf<MenuItem>() != mnuItm)
                 {
                     mnuItm.IsSubmenuOpen = false;
                 }

@@ -14,14 +14,15 @@ namespace UniversalLogAssembly
 
         List<string> history;
         
-        public RSG.Base.Collections.ObservableCollection<RSG.Base.Logging.Universal.UniversalLogMessage> messageData;
-        List<T> _ulogTargets;
+        public RSG.Base.Collections.ObservableCollection<RSG.Base.Logging.Universal.UniversalLogMessage> messageData = new RSG.Base.Collections.ObservableCollection<UniversalLogMessage>();
+        List<T> _ulogTargets = new List<T>();
         UniversalLogViewModel _viewModel;
 
 
         public UniversalLogViewController(UniversalLogViewModel viewModel, string[] uris = null)
         {
             _viewModel = viewModel;
+            _viewModel.MessageCollection = CollectionViewSource.GetDefaultView(messageData);
 
             if (null != uris)
             {
@@ -51,15 +52,17 @@ namespace UniversalLogAssembly
                 try
                 {
                     T _ulogTarget = new T();
-                    _ulogTargets.Add(_ulogTarget);
                     bool allowExclusive = true;
                     bool readOnly = false;
                     _ulogTarget.Init(uri, allowExclusive, readOnly);
                     GetTargetMessages(_ulogTarget);
                     _ulogTarget.MessageLogged += this.TargetChangedHandler;
+                    _ulogTargets.Add(_ulogTarget);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    ExceptionStackTraceDlg dlg = new ExceptionStackTraceDlg(e, "Example Studio Tools", "*tools@studio.example");
+                    dlg.ShowDialog();
                 }
             }
         }

@@ -12,9 +12,8 @@ namespace UniversalLogAssembly.Util
         public static void SendEmail(string[] recipients, string subject, string body, string[] attachments)
         {
             using (ConfigGameView gv = new ConfigGameView())
+            using (MailMessage message = new MailMessage())
             {
-                MailMessage message = new MailMessage();
-
                 try
                 {
                     // to:
@@ -36,9 +35,10 @@ namespace UniversalLogAssembly.Util
 
                     string serverName = gv.LogMailServerHost;
                     int port = gv.LogMailServerPort;
-                    SmtpClient client = new SmtpClient(serverName, port);
-
-                    client.Send(message);
+                    using (SmtpClient client = new SmtpClient(serverName, port))
+                    {
+                        client.Send(message);
+                    }
                 }
                 catch (Exception e)
                 {
