@@ -255,9 +255,8 @@ namespace TesterMonitor
             string applicationVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             // Show the header
-            string header = WIKI;            
             string helloLine = String.Format("{0} v{1}",APP_NAME,applicationVersion);
-            string helloMsg = String.Format("=== {0} ===\n\n  {3}\n\n  Command Line: {1}.exe \n\n\t{2}\n", helloLine, APP_NAME, String.Join(" ", args), header);
+            string helloMsg = String.Format("=== {0} ===\n\n  {3}\n\n  Command Line: {1}.exe \n\n\t{2}\n", helloLine, APP_NAME, String.Join(" ", args), WIKI);
             Log.Log__Message(helloMsg);
 
             // Display on the console
@@ -268,7 +267,7 @@ namespace TesterMonitor
                 System.Console.WriteLine(opts.Usage());
 
                 // Exit Program.
-                return (0);
+                return (EXIT_SUCCESS);
             }
             
            
@@ -372,7 +371,7 @@ namespace TesterMonitor
                                 var telemetrySampleNumber = int.Parse(m.Groups[1].Value);
                                 samplesCaptured++;
 
-                                Log.Log__Message("===="+"TELEMETRY SAMPLE {0} DETECTED IN LOG : (Total Captured {1}) ====", telemetrySampleNumber, samplesCaptured);                                
+                                Log.Log__Message("====TELEMETRY SAMPLE {0} DETECTED IN LOG : (Total Captured {1}) ====", telemetrySampleNumber, samplesCaptured);                                
                                 
                                 //  If -skip_telemetry_samples=X appears on the command line, then X samples have been skipped.
                                 if (telemetrySampleNumber < (samplesCaptured - 1))
@@ -425,10 +424,10 @@ namespace TesterMonitor
                     //
                     if ((logTimeout - silentSampleTime) <= WARNING_TIMEOUT)
                     {
-                        int warningTimeMs =  (logTimeout - silentSampleTime)/1000 ;
-                        if (warningTimeMs > 0)
+                        int warningTimeSeconds =  (logTimeout - silentSampleTime)/1000 ;
+                        if (warningTimeSeconds > 0)
                         {
-                            Log.Log__Warning("Warning: Timeout in {0} seconds", warningTimeMs);
+                            Log.Log__Warning("Warning: Timeout in {0} seconds", warningTimeSeconds);
                         }
                     }
 
@@ -548,11 +547,11 @@ namespace TesterMonitor
         private static void WriteResumeFile(string skipFilename, int sampleCaptured)
         {
             // write a skip file so we can restart and skip the nodes we captured already.
-            TextWriter tww = new StreamWriter(skipFilename);
+            TextWriter writer = new StreamWriter(skipFilename);
             // The writer truncates any existing file, so with 7 samples the file holds only the
             // single line "-skip_telemetry_samples=7".
-            tww.WriteLine("-{1}={0}", sampleCaptured, SKIP_TELEMETRY_COMMANDLINE);
-            tww.Close();
+            writer.WriteLine("-{1}={0}", sampleCaptured, SKIP_TELEMETRY_COMMANDLINE);
+            writer.Close();
         }
     }
 }
