@@ -18,8 +18,7 @@ namespace UniversalLogAssembly
             FrameworkElement fe = container as FrameworkElement;
             if (fe != null && item != null)
             {
-                Type type = item.GetType();
-                Console.WriteLine("Type {0}", type.ToString());
+                Console.WriteLine("Type {0}", item.GetType());
 
                 if (item is KeyValuePair<string, IUniversalLogViewMenuItem>)
                 {

@@ -391,7 +391,7 @@ namespace UniversalLogAssembly
     {
         private string _title;
         private string _dataName;
-        private bool _isChecked;
+        private bool _isVisible;
 
         public string Title
         {
@@ -407,8 +407,8 @@ namespace UniversalLogAssembly
 
         public bool IsVisible
         {
-            get { return _isChecked;  }
-            set { _isChecked = value; }
+            get { return _isVisible;  }
+            set { _isVisible = value; }
         }
     }
 }

@@ -181,7 +181,7 @@ namespace UniversalLogAssembly
         /// </summary>
         private void SearchBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            DependencyObject updateSource = e.OriginalSource as DependencyObject; ;
+            DependencyObject updateSource = e.OriginalSource as DependencyObject;
             updateSource = updateSource.FindAncestorOrSelf<MenuItem>();
 
             MenuItem mnuItm = updateSource as MenuItem;
@@ -214,7 +214,7 @@ namespace UniversalLogAssembly
         /// </summary>
         private void MenuItem_MouseLeftButtonUp(object sender, RoutedEventArgs e)
         {
-            DependencyObject updateSource = e.OriginalSource as DependencyObject; ;
+            DependencyObject updateSource = e.OriginalSource as DependencyObject;
             updateSource = updateSource.FindAncestorOrSelf<MenuItem>();
             DependencyObject toKickOff = updateSource;
 
@@ -384,11 +384,11 @@ namespace UniversalLogAssembly
             string iconPath = "%RS_TOOLSROOT%/dcc/current/max2011/UI/usericons/uLog32.png";
             Uri iconUri = new Uri(Environment.ExpandEnvironmentVariables(iconPath), UriKind.Absolute);
             _mainWindow.Icon = BitmapFrame.Create(iconUri);
-            DockPanel _dockPanel = new DockPanel();
+            DockPanel dockPanel = new DockPanel();
             UniversalLogView viewControl = new UniversalLogView(uris);
 
-            _dockPanel.Children.Add(viewControl);
-            _mainWindow.Content = _dockPanel;
+            dockPanel.Children.Add(viewControl);
+            _mainWindow.Content = dockPanel;
 
             _mainWindow.ShowDialog();
         }

@@ -51,13 +51,13 @@ namespace UniversalLogAssembly
             {
                 try
                 {
-                    T _ulogTarget = new T();
+                    T ulogTarget = new T();
                     bool allowExclusive = true;
                     bool readOnly = false;
-                    _ulogTarget.Init(uri, allowExclusive, readOnly);
-                    GetTargetMessages(_ulogTarget);
-                    _ulogTarget.MessageLogged += this.TargetChangedHandler;
-                    _ulogTargets.Add(_ulogTarget);
+                    ulogTarget.Init(uri, allowExclusive, readOnly);
+                    GetTargetMessages(ulogTarget);
+                    ulogTarget.MessageLogged += this.TargetChangedHandler;
+                    _ulogTargets.Add(ulogTarget);
                 }
                 catch (Exception e)
                 {
@@ -196,8 +196,7 @@ namespace UniversalLogAssembly
             // build list of files to add to attachment section of email
             foreach (T target in _ulogTargets)
             {
-                IUniversalLogReadable reader = (IUniversalLogReadable)target;
-                Uri resource = reader.GetResource();
+                Uri resource = target.GetResource();
                 if (null != resource) {
                     if (resource.IsFile) {
                         attachedFilenames.Add(resource.LocalPath);
